@@ -1,12 +1,9 @@
-using LorrarixMainLibrary;
 using Microsoft.Maui.Platform;
-using QRBooking.Model;
 using System;
 using System.Runtime.Serialization.Json;
 using Image = Microsoft.Maui.Controls.Image;
 using QRBooking;
 using System.Net.Mail;
-using static QuickType.Usuarios;
 using System.Security.Policy;
 
 namespace QRBooking.Views;
@@ -51,9 +48,9 @@ public partial class clockings : ContentPage
     }
     void Search_Tapped(object sender, EventArgs e)
     {
-        string dt_start = DateFrom.Date.ToString("yyyy-MM-dd 00:00:00");
+        string dt_start = DateFrom.Date.Value.ToString("yyyy-MM-dd 00:00:00");
         // Whole days are sent, from midnight to 23:59:59, so records on the end date are included.
-        string dt_end = DateTo.Date.ToString("yyyy-MM-dd 23:59:59");
+        string dt_end = DateTo.Date.Value.ToString("yyyy-MM-dd 23:59:59");
 
         if (DateTo.Date < DateFrom.Date)
         {

@@ -1,6 +1,5 @@
 namespace QRBooking.Views;
 
-using QRBooking.Code;
 using static System.Net.Mime.MediaTypeNames;
 
 public partial class manual : ContentPage
@@ -91,7 +90,7 @@ public partial class manual : ContentPage
             }
         }
 
-        home.ip.dtManual = new DateTime(DateOccurred.Date.Year, DateOccurred.Date.Month, DateOccurred.Date.Day, TimeOccurred.Time.Hours, TimeOccurred.Time.Minutes, 0);
+        home.ip.dtManual = new DateTime(DateOccurred.Date.Value.Year, DateOccurred.Date.Value.Month, DateOccurred.Date.Value.Day, TimeOccurred.Time.Value.Hours, TimeOccurred.Time.Value.Minutes, 0);
 
         if (tbComment.Text == null) tbComment.Text = "";
         await m_Output(tbComment.Text);

@@ -4,7 +4,6 @@ using System;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Maui.Storage;
 using System.Text.Json;
-using Plugin.SimpleAudioPlayer;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui;

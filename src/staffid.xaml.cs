@@ -1,5 +1,4 @@
 using QRBooking;
-using QRBooking.Code.Data;
 using System;
 using System.Linq;
 using Microsoft.Maui;

@@ -536,7 +536,7 @@ namespace QRBooking
             
         }
 
-        public async void CallServerFunctionRetry(string szFunction, bool bSend, Func<string, bool> HandleOutput, Func<FailData, bool> HandleFail, bool bDecrypt, string szFunctionFail)
+        public async void CallServerFunctionRetry(string szFunction, bool bSend, Func<string, bool> HandleOutput, Func<FailData, bool> HandleFail, bool bDecrypt, string szFunctionFail = null)
         {
             Stream dataStream = null;
             System.Net.WebResponse response = null;

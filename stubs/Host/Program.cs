@@ -1,0 +1,144 @@
+// Stand-in for a MAUI platform (no MAUI workload or device exists here): it does a platform's
+// part and no more. It sets what Essentials leaves unimplemented on plain net10.0 (a dispatcher,
+// the main thread, preferences kept in a JSON file in a data folder), starts the app, creates and
+// activates its window, and prints the page shown.
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json;
+
+namespace QRBooking.Host;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        string dataFolder = args.Length > 0 ? args[0] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QRBooking");
+        App app = Start(dataFolder);
+        Page page = Shown(app);
+        Console.WriteLine(App.mp.m_szName);
+        foreach (Button button in page.GetVisualTreeDescendants().OfType<Button>().Where(IsShown))
+        {
+            Console.WriteLine("[" + button.Text + "]");
+        }
+    }
+
+    /// <summary>Starts the app as a platform does, with its preferences in dataFolder.</summary>
+    public static App Start(string dataFolder)
+    {
+        Directory.CreateDirectory(dataFolder);
+        DispatcherProvider.SetCurrent(HostDispatcher.Instance);
+        typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { (Func<bool>)(() => true), (Action<Action>)(action => action()) });
+        typeof(Preferences).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { new FilePreferences(Path.Combine(dataFolder, "preferences.json")) });
+
+        MauiApp mauiApp = MauiProgram.CreateMauiApp();
+        App app = (App)mauiApp.Services.GetRequiredService<IApplication>();
+        IWindow window = ((IApplication)app).CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
+        window.Created();
+        window.Activated();
+        return app;
+    }
+
+    /// <summary>The page on top of the selected tab.</summary>
+    public static Page Shown(App app)
+    {
+        Page page = app.Windows[0].Page;
+        if (page is TabbedPage tabs)
+            page = tabs.CurrentPage;
+        if (page is NavigationPage navigation)
+            page = navigation.CurrentPage;
+        return page;
+    }
+
+    public static bool IsShown(VisualElement element)
+    {
+        for (Element e = element; e != null; e = e.Parent)
+        {
+            if (e is VisualElement visual && !visual.IsVisible)
+                return false;
+        }
+        return true;
+    }
+}
+
+/// <summary>Runs every action on the calling thread: the host has no UI thread of its own.</summary>
+class HostDispatcher : IDispatcher, IDispatcherProvider
+{
+    public static readonly HostDispatcher Instance = new HostDispatcher();
+
+    public bool IsDispatchRequired => false;
+
+    public IDispatcher GetForCurrentThread() => this;
+
+    public bool Dispatch(Action action)
+    {
+        action();
+        return true;
+    }
+
+    public bool DispatchDelayed(TimeSpan delay, Action action)
+    {
+        Task.Delay(delay).ContinueWith(_ => action());
+        return true;
+    }
+
+    public IDispatcherTimer CreateTimer() => throw new NotSupportedException("No page of the app uses a timer.");
+}
+
+/// <summary>Preferences kept as strings in a JSON file, so that they last from one start to the next.</summary>
+class FilePreferences : IPreferences
+{
+    readonly string path;
+    readonly Dictionary<string, string> values;
+
+    public FilePreferences(string path)
+    {
+        this.path = path;
+        values = File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
+    }
+
+    public bool ContainsKey(string key, string sharedName = null)
+    {
+        lock (values)
+            return values.ContainsKey(key);
+    }
+
+    public void Remove(string key, string sharedName = null)
+    {
+        lock (values)
+        {
+            values.Remove(key);
+            Save();
+        }
+    }
+
+    public void Clear(string sharedName = null)
+    {
+        lock (values)
+        {
+            values.Clear();
+            Save();
+        }
+    }
+
+    public void Set<T>(string key, T value, string sharedName = null)
+    {
+        lock (values)
+        {
+            if (value == null)
+                values.Remove(key);
+            else
+                values[key] = Convert.ToString(value, CultureInfo.InvariantCulture);
+            Save();
+        }
+    }
+
+    public T Get<T>(string key, T defaultValue, string sharedName = null)
+    {
+        lock (values)
+            return values.TryGetValue(key, out string value) ? (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+    }
+
+    void Save() => File.WriteAllText(path, JsonSerializer.Serialize(values));
+}
