@@ -274,7 +274,7 @@ public partial class import : ContentPage
 
             // The ID is escaped because it becomes part of the query string that is later split
             // off and posted as the form body.
-            String szURL = "https://registration.example/RegistrationService/Customer.asmx/GetTabletSetupEx?ID=" + Uri.EscapeDataString(szCode ?? "");
+            String szURL = Preferences.Default.Get("Registration", "https://registration.example") + "/RegistrationService/Customer.asmx/GetTabletSetupEx?ID=" + Uri.EscapeDataString(szCode ?? "");
 
             // The query string is moved into a POST body: the part before '?' is the endpoint, the
             // rest is sent as form data.

@@ -1,9 +1,10 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using QRBooking.Host;
 
 namespace QRBooking.Tests;
 
-/// <summary>Helpers: a data folder of the host's with given preferences, and what a page shows.</summary>
+/// <summary>Helpers: the app on the stand-in host with given preferences, and what a page shows.</summary>
 static class Start
 {
     public static string NewDataFolder(Dictionary<string, string> preferences)
@@ -14,6 +15,38 @@ static class Start
         return folder;
     }
 
+    public static App App(Dictionary<string, string> preferences) => Program.Start(NewDataFolder(preferences));
+
     public static List<string> ShownButtons(Page page) =>
         page.GetVisualTreeDescendants().OfType<Button>().Where(Program.IsShown).Select(b => b.Text).ToList();
+
+    public static T Shown<T>(App app) where T : Page
+    {
+        WaitFor(() => Program.Shown(app) is T);
+        return (T)Program.Shown(app);
+    }
+
+    public static void Click(Page page, string name) => ((IButtonController)page.FindByName<Button>(name)).SendClicked();
+
+    public static void WaitFor(Func<bool> condition)
+    {
+        for (int n = 0; n < 500 && !condition(); n++)
+            Thread.Sleep(20);
+        Xunit.Assert.True(condition(), "timed out");
+    }
+}
+
+/// <summary>The GPS and registration service stand-in on a free port of this machine.</summary>
+public sealed class Server : IDisposable
+{
+    readonly WebApplication server = GPSService.Program.Create("--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning");
+
+    public Server() => server.StartAsync().Wait();
+
+    public string Url => server.Urls.First();
+
+    /// <summary>As the app's IPAddress setting holds it.</summary>
+    public string Address => new Uri(Url).Authority;
+
+    public void Dispose() => server.StopAsync().Wait();
 }
