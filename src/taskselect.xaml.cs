@@ -117,6 +117,7 @@ namespace QRBooking.Views
             }
 
             Navigation.PopAsync();
+            m_hm.TaskChosen(szTaskRows[cbTasks.SelectedIndex - 1][1], szWorkAreaRows[cbWorkAreas.SelectedIndex - 1][1]);
         }
 	}
 }

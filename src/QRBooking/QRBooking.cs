@@ -269,6 +269,8 @@ namespace QRBooking
 		}
 		private async void Window_Activated(object sender, EventArgs e)
 		{
+            LoadFailData();
+            SendFailData();
         }
 
         public Int32 Int32Parse( string szIn )

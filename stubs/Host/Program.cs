@@ -1,10 +1,11 @@
 // Stand-in for a MAUI platform (no MAUI workload or device exists here): it does a platform's
 // part and no more. It sets what Essentials leaves unimplemented on plain net10.0 (a dispatcher,
-// the main thread, preferences kept in a JSON file in a data folder), starts the app, creates and
-// activates its window, and prints the page shown.
+// the main thread, preferences kept in a JSON file in a data folder) and the platform's named font
+// sizes, starts the app, creates and activates its window, and prints the page shown.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using Microsoft.Maui.Controls.Internals;
 
 namespace QRBooking.Host;
 
@@ -31,6 +32,7 @@ public static class Program
             .Invoke(null, new object[] { (Func<bool>)(() => true), (Action<Action>)(action => action()) });
         typeof(Preferences).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)
             .Invoke(null, new object[] { new FilePreferences(Path.Combine(dataFolder, "preferences.json")) });
+        DependencyService.RegisterSingleton<IFontNamedSizeService>(new NamedSizes());
 
         MauiApp mauiApp = MauiProgram.CreateMauiApp();
         App app = (App)mauiApp.Services.GetRequiredService<IApplication>();
@@ -84,6 +86,20 @@ class HostDispatcher : IDispatcher, IDispatcherProvider
     }
 
     public IDispatcherTimer CreateTimer() => throw new NotSupportedException("No page of the app uses a timer.");
+}
+
+/// <summary>The sizes that FontSize="Subtitle" and the like stand for.</summary>
+class NamedSizes : IFontNamedSizeService
+{
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        NamedSize.Micro => 10,
+        NamedSize.Small or NamedSize.Caption => 12,
+        NamedSize.Medium or NamedSize.Body or NamedSize.Subtitle => 16,
+        NamedSize.Large => 22,
+        NamedSize.Title => 24,
+        _ => 14
+    };
 }
 
 /// <summary>Preferences kept as strings in a JSON file, so that they last from one start to the next.</summary>

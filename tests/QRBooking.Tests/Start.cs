@@ -28,6 +28,17 @@ static class Start
 
     public static void Click(Page page, string name) => ((IButtonController)page.FindByName<Button>(name)).SendClicked();
 
+    /// <summary>The camera of the QR reader shown sees a QR code of text.</summary>
+    public static void Scan(App app, string text)
+    {
+        var matrix = new ZXing.BarcodeWriterGeneric { Format = ZXing.BarcodeFormat.QR_CODE, Options = { Width = 200, Height = 200 } }.Encode(text);
+        var grey = new byte[matrix.Width * matrix.Height];
+        for (int y = 0; y < matrix.Height; y++)
+            for (int x = 0; x < matrix.Width; x++)
+                grey[y * matrix.Width + x] = matrix[x, y] ? (byte)0 : (byte)255;
+        Shown<QRBooking.Views.QRReader>(app).FindByName<Camera.MAUI.CameraView>("barcodeView").ShowImage(grey, matrix.Width, matrix.Height);
+    }
+
     public static void WaitFor(Func<bool> condition)
     {
         for (int n = 0; n < 500 && !condition(); n++)
@@ -47,6 +58,15 @@ public sealed class Server : IDisposable
 
     /// <summary>As the app's IPAddress setting holds it.</summary>
     public string Address => new Uri(Url).Authority;
+
+    /// <summary>Runs a query on the stand-in's database through the protocol, as GetSQLData.</summary>
+    public List<string[]> Ask(string sql)
+    {
+        using var http = new HttpClient();
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["TID"] = "0", ["szSQL"] = GPSService.Program.Encrypt(sql) });
+        string body = http.PostAsync(Url + "/GPSService/Service1.asmx/GetSQLDataIncludeProject", form).Result.Content.ReadAsStringAsync().Result;
+        return GPSService.Program.Decrypt(body.Split(";;;")[1]).Split(";;;", StringSplitOptions.RemoveEmptyEntries).Select(r => r.Split(":::")).ToList();
+    }
 
     public void Dispose() => server.StopAsync().Wait();
 }
