@@ -51,9 +51,6 @@ public partial class settings : ContentPage
     private void Back_Tapped(object sender, EventArgs e)
     {
         App.mp.CreateUniqueIdentifier();
-        Navigation.PopToRootAsync();
-        // Fields are written after PopToRootAsync is started but not awaited, so the root page may
-        // read them before this method finishes.
         App.mp.m_szServer = tbIP.Text;
         App.mp.m_nProject = App.mp.Int32Parse(tbProduct.Text);
         App.mp.m_nTimeOut = App.mp.Int32Parse(tbTimeOut.Text);
@@ -64,11 +61,13 @@ public partial class settings : ContentPage
         // two can differ for non-numeric input.
         Preferences.Default.Set("Project", tbProduct.Text);
         Preferences.Default.Set("PIN", tbPIN.Text);
-        Preferences.Default.Set("Unit", tbUnit.Text);
+        Preferences.Default.Set("UnitID", tbUnit.Text);
         Preferences.Default.Set("TimeOut", tbTimeOut.Text);
         App.mp.m_nMethod = cbMethod.SelectedIndex;
         // Stored as a string, e.g. "2" for Both; -1 is stored if nothing is selected.
         Preferences.Default.Set("Method", cbMethod.SelectedIndex.ToString());
+        // Home applies the method when it appears, so the fields are written before going back.
+        Navigation.PopToRootAsync();
     }
 
     public void ForceSettings(string szIP, string szProject, string szTimeout, string szMethod)
