@@ -198,7 +198,7 @@ public class ClockingTests : IClassFixture<Server>
         page.FindByName<TimePicker>("TimeOccurred").Time = new TimeSpan(6, 30, 0);
         page.FindByName<Editor>("tbComment").Text = "offline test";
         Start.Click(page, "btnLogin");
-        Start.WaitFor(() => App.fds.Count == 1);
+        Start.WaitFor(() => App.fds.Count == 1 && Preferences.Default.Get("FailData", "") != "");
         Assert.StartsWith("AndroidClocking?nID=1001&", Preferences.Default.Get("FailData", ""));
 
         app.m_szServer = server.Address;

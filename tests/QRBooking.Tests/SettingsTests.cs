@@ -1,4 +1,3 @@
-using System.Reflection;
 using QRBooking.Host;
 using QRBooking.Views;
 using Xunit;
@@ -86,29 +85,35 @@ public class SettingsTests : IClassFixture<Server>
         Assert.False(bound.IsEnabled);
     }
 
-    static void Confirmed(staffid page) => typeof(staffid).GetMethod("GetHHData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, null);
-
     [Fact]
-    public void AConfirmedStaffIDIsBoundToTheDevice()
+    public void AStaffIDIsBoundToTheDeviceOnceConfirmed()
     {
         App app = Start.App(new() { ["IPAddress"] = server.Address });
         Start.Click(Start.Shown<home>(app), "btnStaffID");
         staffid page = Start.Shown<staffid>(app);
         string before = App.m_szUnique;
         page.FindByName<Entry>("tbUnit").Text = "1001";
+        Program.PressCancel = true;
 
-        Confirmed(page);
+        Start.Click(page, "btnOK");
+
+        Assert.Equal(["ID Change: Once you have set the ID, it cannot be amended"], Program.Dialogs);
+        Assert.Same(page, Program.Shown(app));
+        Assert.Equal(("", "", before), (app.m_szUnit, Preferences.Default.Get("Unit", ""), App.m_szUnique));
+
+        Program.PressCancel = false;
+        Start.Click(page, "btnOK");
 
         Start.Shown<home>(app);
         Assert.Equal(("1001", "1001"), (app.m_szUnit, Preferences.Default.Get("Unit", "")));
         Assert.NotEqual(before, App.m_szUnique);
-        Start.WaitFor(() => server.Ask("select CARERSLastSettingID from TEMPLATE_1006 where CARERSOnlineID='1001'")[0][0] == App.m_szUnique);
+        Start.WaitFor(() => server.Ask("select CARERSLastSettingID from TEMPLATE_1006 where CARERSOnlineID='1001'").FirstOrDefault()?[0] == App.m_szUnique);
     }
 
     [Theory]
-    [InlineData("1003")]
-    [InlineData("9999")]
-    public void ABoundOrUnknownStaffIDIsRefused(string id)
+    [InlineData("1003", "ID Change: This ID has already been used. Contact your supervisor")]
+    [InlineData("9999", "ID Change: This ID does not exist on the server")]
+    public void ABoundOrUnknownStaffIDIsRefused(string id, string refusal)
     {
         App app = Start.App(new() { ["IPAddress"] = server.Address, ["Unit"] = "1002" });
         Start.Click(Start.Shown<home>(app), "btnStaffID");
@@ -117,9 +122,9 @@ public class SettingsTests : IClassFixture<Server>
         Start.WaitFor(() => unit.IsEnabled);
         unit.Text = id;
 
-        Confirmed(page);
+        Start.Click(page, "btnOK");
 
-        Thread.Sleep(500);
+        Start.WaitFor(() => Program.Dialogs.Contains(refusal));
         Assert.Same(page, Program.Shown(app));
         Assert.Equal(("1002", "1002"), (app.m_szUnit, Preferences.Default.Get("Unit", "")));
         Assert.Equal("638712345678901234", server.Ask("select CARERSLastSettingID from TEMPLATE_1006 where CARERSOnlineID='1003'")[0][0]);
