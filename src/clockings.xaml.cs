@@ -1,5 +1,6 @@
 using Microsoft.Maui.Platform;
 using System;
+using System.Globalization;
 using System.Runtime.Serialization.Json;
 using Image = Microsoft.Maui.Controls.Image;
 using QRBooking;
@@ -48,9 +49,9 @@ public partial class clockings : ContentPage
     }
     void Search_Tapped(object sender, EventArgs e)
     {
-        string dt_start = DateFrom.Date.Value.ToString("yyyy-MM-dd 00:00:00");
+        string dt_start = DateFrom.Date.Value.ToString("yyyy-MM-dd 00:00:00", CultureInfo.InvariantCulture);
         // Whole days are sent, from midnight to 23:59:59, so records on the end date are included.
-        string dt_end = DateTo.Date.Value.ToString("yyyy-MM-dd 23:59:59");
+        string dt_end = DateTo.Date.Value.ToString("yyyy-MM-dd 23:59:59", CultureInfo.InvariantCulture);
 
         if (DateTo.Date < DateFrom.Date)
         {

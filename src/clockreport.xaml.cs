@@ -32,7 +32,7 @@ public partial class clockreport : ContentPage
 
           // Text after the closing body tag is cut off so XDocument.Parse sees one root; 7 is the
           // length of "</body>".
-          int end = szData.IndexOf("</body>");
+          int end = szData.IndexOf("</body>", StringComparison.Ordinal);
 
           if (end != -1)
           {

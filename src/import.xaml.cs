@@ -331,11 +331,11 @@ public partial class import : ContentPage
 
             // The payload sits between the first two ";;;" markers. For "x;;;A;B;;;y" the start is
             // 1, the end is 6, and "A;B" is kept.
-            int nStart = szDataString.IndexOf(";;;", 0);
+            int nStart = szDataString.IndexOf(";;;", 0, StringComparison.Ordinal);
 
             if (nStart != -1)
             {
-                int nEnd = szDataString.IndexOf(";;;", nStart + 3);
+                int nEnd = szDataString.IndexOf(";;;", nStart + 3, StringComparison.Ordinal);
 
                 if (nEnd != -1)
                 {

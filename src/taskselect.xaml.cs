@@ -104,13 +104,13 @@ namespace QRBooking.Views
 		void OK_Tapped(object sender, System.EventArgs e)
         {
 
-			if (cbTasks.SelectedIndex == 0)
+			if (cbTasks.SelectedIndex <= 0)
 			{
 				DisplayAlert("Site", "Please select a task or cancel booking", "Close");
 				return;
 			}
 
-            if (cbWorkAreas.SelectedIndex == 0)
+            if (cbWorkAreas.SelectedIndex <= 0)
             {
                 DisplayAlert("Site", "Please select a work area or cancel booking", "Close");
                 return;

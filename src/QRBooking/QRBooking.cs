@@ -166,7 +166,7 @@ namespace QRBooking
 
                 int ns = 0;
                 int np = 0;
-                while ((np = szAreas.IndexOf(";;;", ns)) != -1)
+                while ((np = szAreas.IndexOf(";;;", ns, StringComparison.Ordinal)) != -1)
                 {
                     if (szAreas.Substring(ns, np - ns) != null && szAreas.Substring(ns, np - ns) != "")
                         selectedAreas.Add(szAreas.Substring(ns, np - ns));
@@ -412,7 +412,7 @@ namespace QRBooking
                     {
                         szOutput = new byte[szValue.Length];
 
-                        int decryptedByteCount = cryptoStream.Read(szOutput, 0, szOutput.Length);
+                        int decryptedByteCount = cryptoStream.ReadAtLeast(szOutput, szOutput.Length, false);
                         szOutput = szOutput.Take(decryptedByteCount).ToArray();
                     }
                 }
@@ -491,13 +491,13 @@ namespace QRBooking
                 int  np = 0, ns = 0;
                 int fiv = 0;
                 int numfields = 1;
-                while ((np = szResponse.IndexOf(";;;", ns)) != -1)
+                while ((np = szResponse.IndexOf(";;;", ns, StringComparison.Ordinal)) != -1)
                 {
                     string szInData = szResponse.Substring(ns, np - ns);
                     if( fiv == 0 )
                     {
                         int nx = 0, ny = 0;
-                        while ((nx = szInData.IndexOf(":::", ny)) != -1)
+                        while ((nx = szInData.IndexOf(":::", ny, StringComparison.Ordinal)) != -1)
                         {
                             ny = nx + 3;
                             numfields++;
@@ -511,13 +511,13 @@ namespace QRBooking
                 np = 0;
                 ns = 0;
                 fiv = 0;
-                while ((np = szResponse.IndexOf(";;;", ns)) != -1)
+                while ((np = szResponse.IndexOf(";;;", ns, StringComparison.Ordinal)) != -1)
                 {
                     string szInData = szResponse.Substring(ns, np - ns);
                     int nx = 0, ny = 0;
                     int fin = 0;
                     string[] szArray = new string[numfields];
-                    while ((nx = szInData.IndexOf(":::", ny)) != -1)
+                    while ((nx = szInData.IndexOf(":::", ny, StringComparison.Ordinal)) != -1)
                     {
                         string szData = szInData.Substring(ny, nx - ny);
                         szArray[fin] = szData;
@@ -593,10 +593,10 @@ namespace QRBooking
 
                 string szReply = "";
 
-                int ns = szLine.IndexOf(";;;");
+                int ns = szLine.IndexOf(";;;", StringComparison.Ordinal);
                 if( ns != -1 )
                 {
-                    int ns2 = szLine.IndexOf(";;;", ns+3);
+                    int ns2 = szLine.IndexOf(";;;", ns+3, StringComparison.Ordinal);
                     if (ns2 != -1)
                     {
                         szReply = szLine.Substring(ns+3, ns2-ns-3);

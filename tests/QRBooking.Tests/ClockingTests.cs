@@ -137,11 +137,15 @@ public class ClockingTests : IClassFixture<Server>
     [Fact]
     public void CancelOnTheTaskChoiceDropsTheBooking()
     {
-        App app = StartApp(new() { ["Unit"] = "1001", ["Method"] = "1", ["Product"] = "Build" });
+        App app = Start.App(new() { ["IPAddress"] = "127.0.0.1:1", ["Unit"] = "1001", ["Method"] = "1", ["Product"] = "Build" });
         home hm = Start.Shown<home>(app);
         Start.Click(hm, "btnClockIn");
+        taskselect select = Start.Shown<taskselect>(app);
+        Start.WaitFor(() => QRBooking.Host.Program.Dialogs.Contains("Communications Problem: Server not found"));
 
-        Start.Click(Start.Shown<taskselect>(app), "btnBack");
+        Start.Click(select, "btnOK");
+        Assert.Contains("Site: Please select a task or cancel booking", QRBooking.Host.Program.Dialogs);
+        Start.Click(select, "btnBack");
 
         Start.Shown<home>(app);
         Assert.Equal("Booking cancelled", Message(hm));
@@ -243,5 +247,13 @@ public class ClockingTests : IClassFixture<Server>
         Assert.Equal(new[] { "Date", "Site", "In", "Out", "Hours", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), "Riverside House", "08:30", "16:30", "8.00", "Total", "", "", "", "8.00" }, cells.Skip(2));
         string ids = (string)typeof(clockreport).GetField("IDs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(report);
         Assert.Equal(server.Ask("select min(c.ID) from Clockings as c, TEMPLATE_1006 as s where c.StaffID=s.DOC_ID and s.CARERSOnlineID='1002' and c.Notes=''")[0][0], ids);
+
+        Start.Click(report, "btnBack");
+        Start.InCulture("th-TH", () =>
+        {
+            Start.Click(Start.Shown<clockings>(app), "btnSearch");
+            clockreport thai = Start.Shown<clockreport>(app);
+            Start.WaitFor(() => thai.GetVisualTreeDescendants().OfType<Label>().Any(l => l.Text == "Riverside House"));
+        });
     }
 }

@@ -10,7 +10,7 @@ public class ImportTests : IClassFixture<Server>
     public ImportTests(Server server) => this.server = server;
 
     [Fact]
-    public void ImportAppliesAndStoresTheCustomersSettings()
+    public void ImportAppliesAndStoresTheCustomersSettings() => Start.InCulture("th-TH", () =>
     {
         App app = Start.App(new() { ["IPAddress"] = server.Address, ["Registration"] = server.Url });
         home hm = Start.Shown<home>(app);
@@ -32,7 +32,7 @@ public class ImportTests : IClassFixture<Server>
         {
             Assert.Equal(value, Preferences.Default.Get(key, ""));
         }
-    }
+    });
 
     [Fact]
     public void AnUnknownCustomerLeavesTheSettingsAsTheyWere()

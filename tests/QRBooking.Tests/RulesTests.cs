@@ -14,6 +14,7 @@ public class RulesTests
         string[][] rows = app.getReturnedRows("a:::b:::c;;;d:::e;;;no terminator");
 
         Assert.Equal(new[] { new[] { "a", "b", "c" }, new[] { "d", "e", null } }, rows);
+        Start.InCulture("th-TH", () => Assert.Equal(rows, app.getReturnedRows("a:::b:::c;;;d:::e;;;no terminator")));
         Assert.Empty(app.getReturnedRows(""));
         Assert.Equal(new[] { "" }, Assert.Single(app.getReturnedRows(";;;")));
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using QRBooking.Host;
@@ -37,6 +38,21 @@ static class Start
             for (int x = 0; x < matrix.Width; x++)
                 grey[y * matrix.Width + x] = matrix[x, y] ? (byte)0 : (byte)255;
         Shown<QRBooking.Views.QRReader>(app).FindByName<Camera.MAUI.CameraView>("barcodeView").ShowImage(grey, matrix.Width, matrix.Height);
+    }
+
+    /// <summary>Runs job as on a device set to culture, such as th-TH with its Buddhist calendar.</summary>
+    public static void InCulture(string culture, Action job)
+    {
+        CultureInfo saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try
+        {
+            job();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
     }
 
     public static void WaitFor(Func<bool> condition)
