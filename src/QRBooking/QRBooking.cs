@@ -333,14 +333,14 @@ namespace QRBooking
         {
             if (Microsoft.Maui.Storage.Preferences.Default.ContainsKey("FailData"))
             {
-                string szAreas = Microsoft.Maui.Storage.Preferences.Default.Get<string>("FailData", "");
+                string szFailData = Microsoft.Maui.Storage.Preferences.Default.Get<string>("FailData", "");
 
                 int ns = 0;
                 int np = 0;
                 fds.Clear();
-                while ((np = szAreas.IndexOf("+++", ns)) != -1)
+                while ((np = szFailData.IndexOf("+++", ns)) != -1)
                 {
-                    string szFunction = szAreas.Substring(ns, np - ns);
+                    string szFunction = szFailData.Substring(ns, np - ns);
                     FailData fd = new FailData();
                     fd.function = szFunction;
                     fds.Add(fd);
@@ -431,8 +431,7 @@ namespace QRBooking
                 int n = 0;
                 for (n = 0; n < Data.Length; n++)
                 {
-                    uint szInput = Data[n];
-                    dataByteArray[n] = (byte)szInput;
+                    dataByteArray[n] = (byte)Data[n];
                 }
                 for (n = Data.Length; n < mod; n++)
                 {
@@ -459,9 +458,7 @@ namespace QRBooking
                 }
                 for (n = 0; n < encryptedByteArray.Length; n++)
                 {
-                    uint ua = (uint)encryptedByteArray[n];
-                    string s = ua.ToString("X2");
-                    szOutput += s;
+                    szOutput += encryptedByteArray[n].ToString("X2");
                 }
             }
             catch( Exception)
@@ -489,12 +486,12 @@ namespace QRBooking
         {
             {
                 int  np = 0, ns = 0;
-                int fiv = 0;
+                int nRow = 0;
                 int numfields = 1;
                 while ((np = szResponse.IndexOf(";;;", ns, StringComparison.Ordinal)) != -1)
                 {
                     string szInData = szResponse.Substring(ns, np - ns);
-                    if( fiv == 0 )
+                    if( nRow == 0 )
                     {
                         int nx = 0, ny = 0;
                         while ((nx = szInData.IndexOf(":::", ny, StringComparison.Ordinal)) != -1)
@@ -504,34 +501,34 @@ namespace QRBooking
                         }
                     }
                     ns = np + 3;
-                    fiv++;
+                    nRow++;
                 }
 
-                string[][] szAreaInfo = new string[fiv][];
+                string[][] szAreaInfo = new string[nRow][];
                 np = 0;
                 ns = 0;
-                fiv = 0;
+                nRow = 0;
                 while ((np = szResponse.IndexOf(";;;", ns, StringComparison.Ordinal)) != -1)
                 {
                     string szInData = szResponse.Substring(ns, np - ns);
                     int nx = 0, ny = 0;
-                    int fin = 0;
+                    int nField = 0;
                     string[] szArray = new string[numfields];
                     while ((nx = szInData.IndexOf(":::", ny, StringComparison.Ordinal)) != -1)
                     {
                         string szData = szInData.Substring(ny, nx - ny);
-                        szArray[fin] = szData;
+                        szArray[nField] = szData;
                         ny = nx + 3;
-                        fin++;
+                        nField++;
                     }
                     string szData1 = szInData.Substring(ny, szInData.Length - ny);
 
-                    if (fin < szArray.Length)
-                        szArray[fin] = szData1; 
-                    if (fiv < szAreaInfo.Length)
-                        szAreaInfo[fiv] = szArray;
+                    if (nField < szArray.Length)
+                        szArray[nField] = szData1; 
+                    if (nRow < szAreaInfo.Length)
+                        szAreaInfo[nRow] = szArray;
                     ns = np + 3;
-                    fiv++;
+                    nRow++;
                 }
                 return szAreaInfo;
             }
