@@ -41,8 +41,8 @@ public partial class manual : ContentPage
 		szFilteredSites.Clear();
 		if (Microsoft.Maui.Storage.Preferences.Default.ContainsKey("SiteList"))
 		{
-			String[][] xhis = App.mp.getReturnedRows(Microsoft.Maui.Storage.Preferences.Default.Get("SiteList", ""));
-			foreach (String[] x1 in xhis)
+			String[][] szSavedSites = App.mp.getReturnedRows(Microsoft.Maui.Storage.Preferences.Default.Get("SiteList", ""));
+			foreach (String[] x1 in szSavedSites)
 			{
 				FilteredSite fs1 = new FilteredSite();
 				fs1.ID = x1[0];
@@ -84,7 +84,7 @@ public partial class manual : ContentPage
 		home.ip.IDManual = "0";
         foreach (FilteredSite fs1 in szFilteredSites)
         {
-            if ((String)cbClients.Items[cbClients.SelectedIndex] == fs1.site)
+            if (cbClients.Items[cbClients.SelectedIndex] == fs1.site)
             {
                 home.ip.IDManual = fs1.ID;
             }
@@ -172,13 +172,11 @@ public partial class manual : ContentPage
         if (szIn != null)
         {
             cbClients.Items.Clear();
-            Int32 nCount = 1;
             cbClients.Items.Add("<Select Site>");
             cbClients.SelectedIndex = 0;
             foreach (FilteredSite fs1 in szIn)
             {
                 cbClients.Items.Add(fs1.site);
-                nCount++;
             }
         }
         return true;
