@@ -44,9 +44,9 @@ public partial class clockreport : ContentPage
               return true;
           }
 
-          var byts = XDocument.Parse(szData);
+          var doc = XDocument.Parse(szData);
           // The first element in document order is the root, so all tables below it are scanned.
-          var bodyXML = byts.Descendants().ElementAt(0);
+          var bodyXML = doc.Descendants().ElementAt(0);
 
           var els = bodyXML.Descendants();
 

@@ -22,15 +22,15 @@ public partial class import : ContentPage
             // Make it non-editable while processing
             tbID.IsEnabled = false;
 
-            String szIP = "";
+            String szCode = "";
 
             // Input is trimmed so stray spaces around a typed ID do not change the lookup.
             if (tbID.Text != null)
             {
-                szIP = tbID.Text.Trim();
+                szCode = tbID.Text.Trim();
             }
 
-            CallServerFunctionRetry( szIP );
+            CallServerFunctionRetry( szCode );
         };
 
     }
@@ -53,14 +53,14 @@ public partial class import : ContentPage
 
         App.mp.CreateUniqueIdentifier();
 
-        String szIP = "";
+        String szCode = "";
 
         if (tbID.Text != null)
         {
-            szIP = tbID.Text.Trim();
+            szCode = tbID.Text.Trim();
         }
 
-        CallServerFunctionRetry(szIP);
+        CallServerFunctionRetry(szCode);
     }
 
     private
