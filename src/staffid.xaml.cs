@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using QRBooking;
 using System.Threading.Tasks;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
